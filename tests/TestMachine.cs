@@ -1,18 +1,22 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using Microsoft.Win32;
 
 namespace CC30Workaround.Tests
 {
-    // Sets up and reads back the registry and the event log that test.runsettings points the tests at.
+    // Sets up and reads back the registry, the event log and the devices file that test.runsettings points the
+    // tests at.
     static class TestMachine
     {
         const string Log = "OutLog";
+        static readonly string DevicesFile = Environment.GetEnvironmentVariable("CC30_DEVICES");
 
         static TestMachine()
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(DevicesFile));
             if (!EventLog.SourceExists("PowerBIOSServer_Out"))
                 EventLog.CreateEventSource("PowerBIOSServer_Out", Log);
         }
@@ -41,6 +45,20 @@ namespace CC30Workaround.Tests
             action();
             EventLogEntryCollection entries = new EventLog(Log).Entries;
             return Enumerable.Range(before, entries.Count - before).Select(index => entries[index].Message).ToList();
+        }
+
+        // Runs the function on a devices file of these lines ("{class guid} flags problem hardware-id"), and gives
+        // back each device's flags and problem afterwards, by hardware ID.
+        public static Dictionary<string, string> RunOnDevices(string function, params string[] devices)
+        {
+            File.WriteAllLines(DevicesFile, devices);
+            Program.ExecWorkaround(function);
+            return Parse(File.ReadAllLines(DevicesFile));
+        }
+
+        public static Dictionary<string, string> Parse(IEnumerable<string> devices)
+        {
+            return devices.Select(line => line.Split(' ')).ToDictionary(fields => fields[3], fields => fields[1] + " " + fields[2]);
         }
     }
 }
