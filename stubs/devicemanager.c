@@ -45,6 +45,13 @@ static struct device *device_of(uint32_t devinst)
     return devinst >= 1 && devinst <= (uint32_t)device_count ? &devices[devinst - 1] : NULL;
 }
 
+/* The device of that DevInst, unless there is none or it is removed. */
+static struct device *present_device(uint32_t devinst)
+{
+    struct device *dev = device_of(devinst);
+    return dev != NULL && dev->status != 0 ? dev : NULL;
+}
+
 static int load_devices(void)
 {
     const char *path = getenv("CC30_DEVICES");
@@ -162,8 +169,8 @@ int SetupDiSetClassInstallParams(struct devinfo_set *set, SP_DEVINFO_DATA *data,
 
 int SetupDiChangeState(struct devinfo_set *set, SP_DEVINFO_DATA *data)
 {
-    struct device *dev = device_of(data->DevInst);
-    if (dev == NULL || dev->status == 0)
+    struct device *dev = present_device(data->DevInst);
+    if (dev == NULL)
         return fail(ERROR_NO_SUCH_DEVINST);
     if (set->params_devinst != data->DevInst || set->params.ClassInstallHeader.InstallFunction != DIF_PROPERTYCHANGE)
         return fail(ERROR_INVALID_PARAMETER);
@@ -174,8 +181,8 @@ int SetupDiChangeState(struct devinfo_set *set, SP_DEVINFO_DATA *data)
 
 int SetupDiRemoveDevice(struct devinfo_set *set, SP_DEVINFO_DATA *data)
 {
-    struct device *dev = device_of(data->DevInst);
-    if (dev == NULL || dev->status == 0)
+    struct device *dev = present_device(data->DevInst);
+    if (dev == NULL)
         return fail(ERROR_NO_SUCH_DEVINST);
     dev->status = 0;
     dev->problem = 0;
@@ -186,9 +193,9 @@ int SetupDiRemoveDevice(struct devinfo_set *set, SP_DEVINFO_DATA *data)
 
 int CM_Get_DevNode_Status(int32_t *status, int32_t *problem, uint32_t devinst, int32_t flags)
 {
-    struct device *dev = device_of(devinst);
+    struct device *dev = present_device(devinst);
     errno = 0;
-    if (dev == NULL || dev->status == 0)
+    if (dev == NULL)
         return CR_NO_SUCH_DEVINST;
     *status = dev->status;
     *problem = dev->problem;
@@ -216,9 +223,9 @@ uint32_t CM_Reenumerate_DevNode(uint32_t devinst, uint32_t flags)
 
 static int set_devnode(uint32_t devinst, int started)
 {
-    struct device *dev = device_of(devinst);
+    struct device *dev = present_device(devinst);
     errno = 0;
-    if (dev == NULL || dev->status == 0)
+    if (dev == NULL)
         return CR_NO_SUCH_DEVINST;
     set_started(dev, started);
     return CR_SUCCESS;
