@@ -58,7 +58,7 @@ namespace CC30Workaround
             byte[] buffer = new byte[length];
             try
             {
-                int x = ReadAppSettings(page, offset, length, ref buffer[0]);
+                ReadAppSettings(page, offset, length, ref buffer[0]);
             }
             catch
             {
@@ -118,7 +118,7 @@ namespace CC30Workaround
             byte[] buffer = new byte[256];
             try
             {
-                int x = GetDCHU_Data_Buffer(command, ref buffer[0]);
+                GetDCHU_Data_Buffer(command, ref buffer[0]);
 
 
             }
@@ -223,7 +223,6 @@ namespace CC30Workaround
         public static int SetWMIPackageEx(int command, byte[] buffer, ref byte[] o_buffer)
         {
             int x = 0;
-            byte[] t_buffer = new byte[256];
             try
             {
 
@@ -252,7 +251,7 @@ namespace CC30Workaround
             Inputbuffer[4] = 0x00;
             Inputbuffer[5] = 0x00;
             Inputbuffer[6] = 0xDE;
-            int res = SetWMIPackageEx(0x04, Inputbuffer, ref buffer);
+            SetWMIPackageEx(0x04, Inputbuffer, ref buffer);
             Inputbuffer[0] = 0x01;
             Inputbuffer[1] = 0x01;
             Inputbuffer[2] = 0x00;
@@ -260,7 +259,7 @@ namespace CC30Workaround
             Inputbuffer[4] = 0x00;
             Inputbuffer[5] = 0x00;
             Inputbuffer[6] = 0xDE;
-            res = SetWMIPackageEx(0x04, Inputbuffer, ref buffer);
+            SetWMIPackageEx(0x04, Inputbuffer, ref buffer);
             CharBuffer[0] = buffer[1];
             CharBuffer[1] = buffer[2];
             CharBuffer[2] = buffer[3];
@@ -273,7 +272,7 @@ namespace CC30Workaround
             Inputbuffer[4] = 0x00;
             Inputbuffer[5] = 0x00;
             Inputbuffer[6] = 0xDE;
-            res = SetWMIPackageEx(0x04, Inputbuffer, ref buffer);
+            SetWMIPackageEx(0x04, Inputbuffer, ref buffer);
             CharBuffer[5] = buffer[1];
             CharBuffer[6] = buffer[2];
             CharBuffer[7] = buffer[3];
@@ -287,7 +286,7 @@ namespace CC30Workaround
             Inputbuffer[4] = 0x00;
             Inputbuffer[5] = 0x00;
             Inputbuffer[6] = 0xDE;
-            res = SetWMIPackageEx(0x04, Inputbuffer, ref buffer);
+            SetWMIPackageEx(0x04, Inputbuffer, ref buffer);
             CharBuffer[10] = buffer[1];
             CharBuffer[11] = buffer[2];
             CharBuffer[12] = buffer[3];

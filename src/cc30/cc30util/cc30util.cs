@@ -463,7 +463,6 @@ namespace CC30Workaround
 
             //PCI\VEN_10EC&DEV_8168&SUBSYS_96001558&REV_15
             string NetKeyPath2 = @"SYSTEM\ControlSet001\Enum\PCI\VEN_10EC&DEV_8168&SUBSYS_96001558&REV_15\01000000684CE00000\Device Parameters\WDF";
-            RegistryKey rk2 = Microsoft.Win32.Registry.LocalMachine;
             NetKey = rk.OpenSubKey(NetKeyPath2, true);
             if (NetKey != null)
             {
@@ -567,7 +566,7 @@ namespace CC30Workaround
         {
             uint DevInst = 0;
             // Call as an initialization
-            uint ReturnStatus = CM_Locate_DevNode(ref DevInst, null, (uint)CM_LOCATE_DEVNODE_NORMAL);
+            uint ReturnStatus = CM_Locate_DevNode(ref DevInst, null, CM_LOCATE_DEVNODE_NORMAL);
             if (ReturnStatus != 0)
                 return -1;
 
@@ -630,14 +629,12 @@ namespace CC30Workaround
                                         result = SetupDiSetClassInstallParams(info, ref data, ref chgParams, (uint)System.Runtime.InteropServices.Marshal.SizeOf(chgParams));
                                         CheckError("SetupDiSetClassInstallParams");
                                         result = SetupDiChangeState(info, ref data);
-                                        int LastError = Marshal.GetLastWin32Error();
                                         CheckError("SetupDiChangeState");
                                         System.Threading.Thread.Sleep(2000);
                                         chgParams.StateChange = (uint)StateChangeAction.Enable;
                                         result = SetupDiSetClassInstallParams(info, ref data, ref chgParams, (uint)System.Runtime.InteropServices.Marshal.SizeOf(chgParams));
                                         CheckError("SetupDiSetClassInstallParams");
                                         result = SetupDiChangeState(info, ref data);
-                                        LastError = Marshal.GetLastWin32Error();
                                         CheckError("SetupDiChangeState");
                                     }
                                     return;
@@ -694,10 +691,9 @@ namespace CC30Workaround
                                     if ((DeviceStatus & DN_HAS_PROBLEM) != 0)
                                     {
                                         DebugLog("Fix " + sData);
-                                        bool xxx = SetupDiRemoveDevice(info, ref data);
+                                        SetupDiRemoveDevice(info, ref data);
                                         System.Threading.Thread.Sleep(2000);
                                         result = SetupDiChangeState(info, ref data);
-                                        int LastError = Marshal.GetLastWin32Error();
                                         CheckError("SetupDiChangeState");
                                     }
                                     return;
@@ -718,7 +714,6 @@ namespace CC30Workaround
         {
             Guid guid = System.Guid.Empty; // get the class guid
             IntPtr info = IntPtr.Zero;
-            bool result = false;
             try
             {
                 info = SetupDiGetClassDevsW(ref guid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
@@ -750,9 +745,9 @@ namespace CC30Workaround
 
                                     if (DeviceCurrentState != CR_SUCCESS)
                                         continue;
-                                    DeviceCurrentState = CM_Disable_DevNode(data.devInst, (uint)0x00000000);
+                                    DeviceCurrentState = CM_Disable_DevNode(data.devInst, 0x00000000);
                                     System.Threading.Thread.Sleep(500);
-                                    DeviceCurrentState = CM_Enable_DevNode(data.devInst, (uint)0x00000000);
+                                    DeviceCurrentState = CM_Enable_DevNode(data.devInst, 0x00000000);
                                     return;
                                 }
                             }
@@ -771,7 +766,6 @@ namespace CC30Workaround
         {
             Guid guid = System.Guid.Empty; // get the class guid
             IntPtr info = IntPtr.Zero;
-            bool result = false;
             try
             {
                 info = SetupDiGetClassDevsW(ref guid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
@@ -803,13 +797,13 @@ namespace CC30Workaround
 
                                     if (DeviceCurrentState != CR_SUCCESS)
                                         continue;
-                                    DeviceCurrentState = CM_Disable_DevNode(data.devInst, (uint)0x00000000);
+                                    DeviceCurrentState = CM_Disable_DevNode(data.devInst, 0x00000000);
                                     System.Threading.Thread.Sleep(100);
-                                    DeviceCurrentState = CM_Disable_DevNode(data.devInst, (uint)0x00000000);
+                                    DeviceCurrentState = CM_Disable_DevNode(data.devInst, 0x00000000);
                                     System.Threading.Thread.Sleep(100);
-                                    DeviceCurrentState = CM_Disable_DevNode(data.devInst, (uint)0x00000000);
+                                    DeviceCurrentState = CM_Disable_DevNode(data.devInst, 0x00000000);
                                     System.Threading.Thread.Sleep(2000);  // important for card reader device
-                                    DeviceCurrentState = CM_Enable_DevNode(data.devInst, (uint)0x00000000);
+                                    DeviceCurrentState = CM_Enable_DevNode(data.devInst, 0x00000000);
                                     return;
                                 }
                             }
@@ -828,7 +822,6 @@ namespace CC30Workaround
         {
             System.Guid guid = System.Guid.Empty; // get the class guid
             System.IntPtr info = System.IntPtr.Zero;
-            bool result = false;
             try
             {
                 info = SetupDiGetClassDevsW(ref guid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
@@ -858,9 +851,9 @@ namespace CC30Workaround
                                     int DeviceProblemNumber = 0;
                                     int DeviceCurrentState = CM_Get_DevNode_Status(ref DeviceStatus, ref DeviceProblemNumber, data.devInst, 0);
 
-                                    DeviceCurrentState = CM_Disable_DevNode(data.devInst, (uint)0x00000000);
+                                    DeviceCurrentState = CM_Disable_DevNode(data.devInst, 0x00000000);
                                     System.Threading.Thread.Sleep(1000);  // important for touchpad device
-                                    DeviceCurrentState = CM_Enable_DevNode(data.devInst, (uint)0x00000000);
+                                    DeviceCurrentState = CM_Enable_DevNode(data.devInst, 0x00000000);
                                     return;
                                 }
                             }
@@ -879,7 +872,6 @@ namespace CC30Workaround
         {
             System.Guid guid = System.Guid.Empty; // get the class guid
             System.IntPtr info = System.IntPtr.Zero;
-            bool result = false;
             try
             {
                 info = SetupDiGetClassDevsW(ref guid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
@@ -911,15 +903,15 @@ namespace CC30Workaround
 
                                     if (OnOff == 1)
                                     {
-                                        DeviceCurrentState = CM_Enable_DevNode(data.devInst, (uint)0x00000000);
+                                        DeviceCurrentState = CM_Enable_DevNode(data.devInst, 0x00000000);
                                     }
                                     else if (OnOff == 0)
                                     {
-                                        DeviceCurrentState = CM_Disable_DevNode(data.devInst, (uint)0x00000008);
+                                        DeviceCurrentState = CM_Disable_DevNode(data.devInst, 0x00000008);
                                         System.Threading.Thread.Sleep(100);
-                                        DeviceCurrentState = CM_Disable_DevNode(data.devInst, (uint)0x00000008);
+                                        DeviceCurrentState = CM_Disable_DevNode(data.devInst, 0x00000008);
                                         System.Threading.Thread.Sleep(100);
-                                        DeviceCurrentState = CM_Disable_DevNode(data.devInst, (uint)0x00000008);
+                                        DeviceCurrentState = CM_Disable_DevNode(data.devInst, 0x00000008);
                                     }
                                     return;
                                 }
@@ -940,7 +932,6 @@ namespace CC30Workaround
         {
             System.Guid guid = System.Guid.Empty; // get the class guid
             System.IntPtr info = System.IntPtr.Zero;
-            bool result = false;
             try
             {
                 info = SetupDiGetClassDevsW(ref guid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
@@ -972,15 +963,15 @@ namespace CC30Workaround
 
                                     if (OnOff == 1)
                                     {
-                                        DeviceCurrentState = CM_Enable_DevNode(data.devInst, (uint)0x00000000);
+                                        DeviceCurrentState = CM_Enable_DevNode(data.devInst, 0x00000000);
                                     }
                                     else if (OnOff == 0)
                                     {
-                                        DeviceCurrentState = CM_Disable_DevNode(data.devInst, (uint)0x00000008);
+                                        DeviceCurrentState = CM_Disable_DevNode(data.devInst, 0x00000008);
                                         System.Threading.Thread.Sleep(100);
-                                        DeviceCurrentState = CM_Disable_DevNode(data.devInst, (uint)0x00000008);
+                                        DeviceCurrentState = CM_Disable_DevNode(data.devInst, 0x00000008);
                                         System.Threading.Thread.Sleep(100);
-                                        DeviceCurrentState = CM_Disable_DevNode(data.devInst, (uint)0x00000008);
+                                        DeviceCurrentState = CM_Disable_DevNode(data.devInst, 0x00000008);
                                     }
                                     return;
                                 }
@@ -1042,8 +1033,8 @@ namespace CC30Workaround
             Byte[] Command = new Byte[256];
             Byte[] Result = new Byte[256];
 
-            Command[0] = (Byte)0x18;
-            Command[1] = (Byte)0x01;
+            Command[0] = 0x18;
+            Command[1] = 0x01;
             DCHU.SetWMIPackageEx(0x04, Command, ref Result);
         }
 
@@ -1051,7 +1042,6 @@ namespace CC30Workaround
         {
             System.Guid guid = System.Guid.Empty; // get the class guid
             System.IntPtr info = System.IntPtr.Zero;
-            bool result = false;
             try
             {
                 info = SetupDiGetClassDevsW(ref guid, null, IntPtr.Zero, DIGCF_ALLCLASSES);
@@ -1084,13 +1074,13 @@ namespace CC30Workaround
 
                                     if (DeviceCurrentState != CR_SUCCESS)
                                         continue;
-                                    DeviceCurrentState = CM_Disable_DevNode(data.devInst, (uint)0x00000000);
+                                    DeviceCurrentState = CM_Disable_DevNode(data.devInst, 0x00000000);
                                     System.Threading.Thread.Sleep(100);
-                                    DeviceCurrentState = CM_Disable_DevNode(data.devInst, (uint)0x00000000);
+                                    DeviceCurrentState = CM_Disable_DevNode(data.devInst, 0x00000000);
                                     System.Threading.Thread.Sleep(100);
-                                    DeviceCurrentState = CM_Disable_DevNode(data.devInst, (uint)0x00000000);
+                                    DeviceCurrentState = CM_Disable_DevNode(data.devInst, 0x00000000);
                                     System.Threading.Thread.Sleep(2000);
-                                    DeviceCurrentState = CM_Enable_DevNode(data.devInst, (uint)0x00000000);
+                                    DeviceCurrentState = CM_Enable_DevNode(data.devInst, 0x00000000);
                                     return;
                                 }
                             }
