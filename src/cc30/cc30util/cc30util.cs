@@ -567,12 +567,12 @@ namespace CC30Workaround
             uint DevInst = 0;
             // Call as an initialization
             uint ReturnStatus = CM_Locate_DevNode(ref DevInst, null, CM_LOCATE_DEVNODE_NORMAL);
-            if (ReturnStatus != 0)
+            if (ReturnStatus != CR_SUCCESS)
                 return -1;
 
             // 0x00000004 is provided as scanning because it rescans for devices even if their problem flags are set
             ReturnStatus = CM_Reenumerate_DevNode(DevInst, 0x00000004);
-            if (ReturnStatus != 0)
+            if (ReturnStatus != CR_SUCCESS)
                 return -2;
 
             return 0;
