@@ -513,10 +513,10 @@ namespace CC30Workaround
 
         private static void UncheckFingerPrintReaderSavePower()
         {
-            string NetKeyPath = @"SYSTEM\CurrentControlSet\Enum\USB\VID_04F3&PID_0C63\5&2698d51a&0&5\Device Parameters\WDF";
+            string FingerPrintReaderKeyPath = @"SYSTEM\CurrentControlSet\Enum\USB\VID_04F3&PID_0C63\5&2698d51a&0&5\Device Parameters\WDF";
 
             RegistryKey rk = Microsoft.Win32.Registry.LocalMachine;
-            RegistryKey pRegKey = rk.OpenSubKey(NetKeyPath, true);
+            RegistryKey pRegKey = rk.OpenSubKey(FingerPrintReaderKeyPath, true);
             if (pRegKey != null)
             {
                 pRegKey.SetValue("IdleInWorkingState", 0);
@@ -991,41 +991,41 @@ namespace CC30Workaround
         public static void NP60HPHL_RemoveHDRLimit()
         {
            
-            string NetKeyPath = @"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}";
+            string DisplayKeyPath = @"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}";
             RegistryKey rk = Microsoft.Win32.Registry.LocalMachine;
-            RegistryKey NetKey = rk.OpenSubKey(NetKeyPath, true);
-            string[] NetkeyNameArray = NetKey.GetSubKeyNames();
-            foreach (string netkeyname in NetkeyNameArray)
+            RegistryKey DisplayKey = rk.OpenSubKey(DisplayKeyPath, true);
+            string[] DisplaykeyNameArray = DisplayKey.GetSubKeyNames();
+            foreach (string displaykeyname in DisplaykeyNameArray)
             {
                 int value = 0;
-                if (int.TryParse(netkeyname, out value))
+                if (int.TryParse(displaykeyname, out value))
                 {
-                    RegistryKey NetSubKey = NetKey.OpenSubKey(netkeyname, true);
-                    NetSubKey.SetValue("LFP_NitRanges_FFFF", 1, RegistryValueKind.DWord);
-                    NetSubKey.Close();
+                    RegistryKey DisplaySubKey = DisplayKey.OpenSubKey(displaykeyname, true);
+                    DisplaySubKey.SetValue("LFP_NitRanges_FFFF", 1, RegistryValueKind.DWord);
+                    DisplaySubKey.Close();
                 }
             }
-            NetKey.Close();
+            DisplayKey.Close();
             
         }
 
         public static void NP60PNPHL_FixS3ResumeScreenFlicker()
         {
-            string NetKeyPath = @"SYSTEM\ControlSet001\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}";
+            string DisplayKeyPath = @"SYSTEM\ControlSet001\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}";
             RegistryKey rk = Microsoft.Win32.Registry.LocalMachine;
-            RegistryKey NetKey = rk.OpenSubKey(NetKeyPath, true);
-            string[] NetkeyNameArray = NetKey.GetSubKeyNames();
-            foreach (string netkeyname in NetkeyNameArray)
+            RegistryKey DisplayKey = rk.OpenSubKey(DisplayKeyPath, true);
+            string[] DisplaykeyNameArray = DisplayKey.GetSubKeyNames();
+            foreach (string displaykeyname in DisplaykeyNameArray)
             {
                 int value = 0;
-                if (int.TryParse(netkeyname, out value))
+                if (int.TryParse(displaykeyname, out value))
                 {
-                    RegistryKey NetSubKey = NetKey.OpenSubKey(netkeyname, true);
-                    NetSubKey.SetValue("ParadeMuxEdpLinkRateDataReloadTrigger", 1, RegistryValueKind.DWord);
-                    NetSubKey.Close();
+                    RegistryKey DisplaySubKey = DisplayKey.OpenSubKey(displaykeyname, true);
+                    DisplaySubKey.SetValue("ParadeMuxEdpLinkRateDataReloadTrigger", 1, RegistryValueKind.DWord);
+                    DisplaySubKey.Close();
                 }
             }
-            NetKey.Close();
+            DisplayKey.Close();
         }
 
         private static void FixNH5xJNx_Unlock_C2()
